@@ -39,7 +39,7 @@ namespace KBpPerteWCF
         {
             int puerto = args.Length > 0 ? int.Parse(args[0]) : 8523;
             ServiceHost host = Abrir(puerto);
-            Console.WriteLine("Servidor escuchando en net.tcp://localhost:" + puerto + "/" + typeof(IKBpPerteWCF).Name + " (Enter para terminar)");
+            Console.WriteLine("Servidor escuchando en " + host.Description.Endpoints[0].Address + " (Enter para terminar)");
             Console.ReadLine();
             host.Close();
         }

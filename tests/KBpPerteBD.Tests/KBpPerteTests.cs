@@ -30,10 +30,16 @@ namespace KBpPerteBD.Tests
             host.Abort();
         }
 
-        KBpPerte Conectar(string usuario = "usuario")
+        KBpPerte Crear()
         {
             KBpPerte server = new KBpPerte();
             server.Set_Appserver("localhost", puerto.ToString());
+            return server;
+        }
+
+        KBpPerte Conectar(string usuario = "usuario")
+        {
+            KBpPerte server = Crear();
             object dataOut;
             string error;
             Assert.Equal(0, server.ProgramLogin(new object[] { usuario, "clave" }, out dataOut, out error));
@@ -43,8 +49,7 @@ namespace KBpPerteBD.Tests
         [Fact]
         public void ProgramLogin_DevuelveCeroOUnoConElError()
         {
-            KBpPerte server = new KBpPerte();
-            server.Set_Appserver("localhost", puerto.ToString());
+            KBpPerte server = Crear();
             object dataOut;
             string error;
 
@@ -186,8 +191,7 @@ namespace KBpPerteBD.Tests
         [Fact]
         public void SinLogin_ElServidorRechazaLaLlamada()
         {
-            KBpPerte server = new KBpPerte();
-            server.Set_Appserver("localhost", puerto.ToString());
+            KBpPerte server = Crear();
             COMException ex = Assert.Throws<COMException>(() => server.GenerarRMT(new object[] { "a" }));
             Assert.Equal("Sesion no iniciada", ex.Message);
         }
