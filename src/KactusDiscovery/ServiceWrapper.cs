@@ -13,7 +13,7 @@ namespace KactusDiscovery
         /// <param name="valueB">Puerto TCP del servidor</param>
         public ServiceWrapper(string valueA, string valueB)
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport);
             EndpointAddress address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name);
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }

@@ -29,7 +29,7 @@ namespace KBpPerteWCF
         public static ServiceHost Abrir(int puerto)
         {
             ServiceHost host = new ServiceHost(typeof(ServidorKBpPerte));
-            host.AddServiceEndpoint(typeof(IKBpPerteWCF), new NetTcpBinding(SecurityMode.None),
+            host.AddServiceEndpoint(typeof(IKBpPerteWCF), new NetTcpBinding(SecurityMode.Transport),
                 "net.tcp://localhost:" + puerto + "/" + typeof(IKBpPerteWCF).Name);
             host.Open();
             return host;
