@@ -20,7 +20,7 @@ namespace KBpPerteBD
         /// <summary>
         /// Hace las iniciliazaciones necesarias para consumir el servicio wcf
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         #endregion
 
         #region Logeo

@@ -23,8 +23,8 @@ namespace KBpPerteBD
         Object g_data_in;
         Object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_puerto;
 
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
@@ -34,18 +34,18 @@ namespace KBpPerteBD
 
         void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new KactusDiscovery.ServiceWrapper<KBpPerteBD.ServiceReference.IKBpPerteWCF>(valueA, valueB).Channel;
+            g_servidor = servidor;
+            g_puerto = puerto;
+            com = new KactusDiscovery.ServiceWrapper<KBpPerteBD.ServiceReference.IKBpPerteWCF>(servidor, puerto).Channel;
         }
         void OnChannelFaulted(Object sender, EventArgs e)
         {

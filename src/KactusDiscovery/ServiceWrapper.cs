@@ -9,12 +9,12 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        /// <param name="valueA">Nombre del servidor</param>
-        /// <param name="valueB">Puerto TCP del servidor</param>
-        public ServiceWrapper(string valueA, string valueB)
+        /// <param name="servidor">Nombre del servidor</param>
+        /// <param name="puerto">Puerto TCP del servidor</param>
+        public ServiceWrapper(string servidor, string puerto)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport);
-            EndpointAddress address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name);
+            EndpointAddress address = new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name);
             Channel = new ChannelFactory<T>(binding, address).CreateChannel();
         }
     }
