@@ -16,7 +16,7 @@ namespace KBpPerteBD
     [ClassInterface(ClassInterfaceType.AutoDual)]
     public class KBpPerte: IKBpPerte, IAppServer, IDisposable
     {
-        #region Constructuctores
+        #region Constructores
 
         KBpPerteBD.ServiceReference.IKBpPerteWCF com;
             
