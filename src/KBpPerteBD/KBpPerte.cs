@@ -461,8 +461,7 @@ namespace KBpPerteBD
             try
             {
                 Object[] par = (Object[])pDataIN;
-                Int32 Data = com.GenerarRMT(par);
-                return Data;
+                return com.GenerarRMT(par);
             }
             catch (FaultException ex)
             {
@@ -514,7 +513,7 @@ namespace KBpPerteBD
                 Object[] par = (Object[])pDataIN;
                 Object[] pdataout;
                 Int32 Data = com.EjecutarSQL(par, out pdataout, out pStError);
-                pDataOUT = (Object[])pdataout;
+                pDataOUT = pdataout;
                 return Data;
             }
             catch (FaultException ex)
