@@ -1,14 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using System.ServiceModel;
-
-using KBpPerteBD;
-
-using Midas;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Security;
-
 namespace KBpPerteBD
 {
     [ComVisible(true)]

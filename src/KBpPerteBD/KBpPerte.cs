@@ -4,8 +4,6 @@ using System.ServiceModel;
 
 using System.Runtime.InteropServices;
 
-using KBpPerteBD;
-
 using Midas;
 
 namespace KBpPerteBD
